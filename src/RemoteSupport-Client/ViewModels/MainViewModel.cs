@@ -111,7 +111,9 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void AdminMode()
     {
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas" });
+        // Declining the elevation prompt throws; this instance then stays
+        try { Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas" }); }
+        catch (System.ComponentModel.Win32Exception) { return; }
         (Application.Current?.ApplicationLifetime as IControlledApplicationLifetime)?.Shutdown();
     }
 
