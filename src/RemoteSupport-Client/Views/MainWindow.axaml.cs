@@ -13,7 +13,7 @@ public partial class MainWindow : Window
         InitializeComponent();
 
         // Auto-scroll ChatList to bottom when new messages arrive
-        var chatList = this.FindControl<Avalonia.Controls.ListBox>("ClientChatList");
+        var chatList = this.FindControl<ListBox>("ClientChatList");
         DataContextChanged += (_, _) =>
         {
             if (DataContext is MainViewModel vm && chatList != null)
